@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 namespace Zalvivio.Remote.Core;
-public sealed record SessionData(string Kind,string Data="",int X=0,int Y=0,int Code=0,bool Down=false,int Monitor=-1);
+public sealed record SessionData(string Kind,string Data="",int X=0,int Y=0,int Code=0,bool Down=false,int Monitor=-1,int Sequence=0);
 public static class Protocol
 {
  public const int MaxMessage=4_194_304;

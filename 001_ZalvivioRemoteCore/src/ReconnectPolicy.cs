@@ -1,4 +1,3 @@
-using Zalvivio.Remote.Core.Win32;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;

@@ -88,7 +88,7 @@ public List<RecentClient> RecentClients(){lock(vaultLock){try{string p=RecentCli
 /// to 100 characters. Only the 500 most recent entries are kept, and the file is replaced through a
 /// temporary file.
 /// </summary>
-public void RecordClient(string id,string name="",DateTimeOffset? connected=null){if(id.Length!=12||!id.All(char.IsAsciiDigit))throw new InvalidDataException("ID inválido.");lock(vaultLock){var list=RecentClients();var old=list.FirstOrDefault(c=>c.Id==id);list.RemoveAll(c=>c.Id==id);list.Add(new(id,string.IsNullOrWhiteSpace(name)?old?.Name??"Cliente "+id:name.Trim()[..Math.Min(name.Trim().Length,100)],Server,connected??DateTimeOffset.UtcNow));string p=RecentClientsPath,temporary=p+".tmp";File.WriteAllText(temporary,JsonSerializer.Serialize(list.OrderByDescending(c=>c.LastConnected).Take(500),Protocol.Json));File.Move(temporary,p,true);}}
+public void RecordClient(string id,string name="",DateTimeOffset? lastConnected=null){if(id.Length!=12||!id.All(char.IsAsciiDigit))throw new InvalidDataException("ID inválido.");lock(vaultLock){var list=RecentClients();var old=list.FirstOrDefault(c=>c.Id==id);list.RemoveAll(c=>c.Id==id);list.Add(new(id,string.IsNullOrWhiteSpace(name)?old?.Name??"Cliente "+id:name.Trim()[..Math.Min(name.Trim().Length,100)],Server,lastConnected??DateTimeOffset.UtcNow));string p=RecentClientsPath,temporary=p+".tmp";File.WriteAllText(temporary,JsonSerializer.Serialize(list.OrderByDescending(c=>c.LastConnected).Take(500),Protocol.Json));File.Move(temporary,p,true);}}
 /// <summary>
 /// Wraps DPAPI in the current Windows user's scope, so only the same user can decrypt these files.
 /// Flag 1 forbids any prompt. The input array is always zeroed afterwards, so callers must not

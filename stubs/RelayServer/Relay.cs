@@ -245,8 +245,8 @@ public sealed class Relay
                 else favorites.Remove((account.Id, favorite.DeviceId));
                 return "";
             case "grants":
-                Owned(account, data);
-                return grants.Where(g => g.DeviceId == data).Select(g => new GrantInfo(g.Email, g.RequesterDevice, g.Control, g.Files, g.Permanent)).ToList();
+                var listed = Owned(account, data);
+                return grants.Where(g => g.DeviceId == listed.Id).Select(g => new GrantInfo(g.Email, g.RequesterDevice, g.Control, g.Files, g.Permanent)).ToList();
             case "grant":
                 var request = Parse<GrantRequest>(data);
                 Owned(account, request.DeviceId);

@@ -94,14 +94,16 @@ public class RelayEndToEndTests(RelayFixture relay) : IClassFixture<RelayFixture
         await host.CommandAsync<string>("claim", "Servidor", true);
         var email = Email();
         var technician = await SignedIn(email);
+        var statuses = new ConcurrentQueue<string>();
+        technician.Status += statuses.Enqueue;
+        await technician.RequestAsync(host.Id, Protocol.Password(), permanent: true);
+        await Until(() => statuses.Contains("Acesso permanente não autorizado para esta conta."));
         var userId = await host.CommandAsync<string>("grant", new GrantRequest(host.Id, email, technician.Id, true, false, true));
         Assert.Equal(technician.Account!.Id, userId);
         var secret = Protocol.Password();
         host.ResolvePermanent = (user, device) => user == userId && device == technician.Id ? new PermanentAccess(host.Id, user, device, secret) : null;
         var asked = false;
         host.ConsentRequested += _ => asked = true;
-        var statuses = new ConcurrentQueue<string>();
-        technician.Status += statuses.Enqueue;
         await technician.RequestAsync(host.Id, Protocol.Password(), permanent: true);
         await Until(() => statuses.Any(s => s.StartsWith("Falha de autenticação", StringComparison.Ordinal)));
         await Until(() => Idle(technician) && host.SessionId == "");

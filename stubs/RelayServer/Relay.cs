@@ -82,9 +82,9 @@ public sealed class Relay
                 else if (device.Owner == "") device.Name = register.Text;
             }
         }
-        catch (Exception x) when (x is CryptographicException or FormatException or InvalidDataException or JsonException or IOException)
+        catch (Exception x) when (x is CryptographicException or FormatException or InvalidDataException or JsonException or IOException or WebSocketException)
         {
-            await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "Identidade recusada.", ct);
+            if (socket.State == WebSocketState.Open) await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "Identidade recusada.", ct);
             return;
         }
         var connection = new Connection(socket, id);

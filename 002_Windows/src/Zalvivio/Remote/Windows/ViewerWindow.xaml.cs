@@ -24,7 +24,7 @@ public partial class ViewerWindow : Window
     private readonly object frameGate = new();
     private readonly CancellationTokenSource frameLifetime = new();
     /// <summary>
-    /// Holds only the newest unprocessed region; a newer arrival overwrites it, so stale updates
+    /// Holds only the newest unprocessed frame or region; a newer arrival overwrites it, so stale updates
     /// are dropped rather than queued.
     /// </summary>
     private SessionData? pendingFrame;

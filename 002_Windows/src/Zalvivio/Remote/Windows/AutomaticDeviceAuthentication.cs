@@ -17,7 +17,7 @@ internal sealed class AutomaticDeviceAuthentication(LocalStore store)
             try { await peer.CommandAsync<AccountInfo>("login", saved); return; }
             catch (InvalidOperationException) { }
         }
-        var device = new Credentials(peer.Id + "@devices.zalvivio.invalid", Protocol.Password(), "Dispositivo " + peer.Id);
+        var device = new Credentials(peer.Id + "." + Protocol.Password()[..8].ToLowerInvariant() + "@devices.zalvivio.invalid", Protocol.Password(), "Dispositivo " + peer.Id);
         await peer.CommandAsync<AccountInfo>("register", device);
         store.SaveDeviceAccessCredentials(device);
     }

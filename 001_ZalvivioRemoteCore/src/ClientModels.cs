@@ -14,8 +14,9 @@ public sealed record HistoryInfo(string Id, string DeviceId, string UserEmail, s
             // running, the session is shown as in progress.
             if (!DateTimeOffset.TryParse(Started, out var start) ||
                 !DateTimeOffset.TryParse(Ended, out var end)) return "Em andamento";
-            // The hh format drops whole days, so a 26-hour span shows as 02:00:00.
-            return (end - start).ToString(@"hh\:mm\:ss");
+            // Whole days count into the hours, so a 26-hour span shows as 26:00:00.
+            var span = end - start;
+            return $@"{(int)span.TotalHours:00}:{span:mm\:ss}";
         }
     }
     /// <summary>

@@ -34,7 +34,7 @@ transfer=new FileTransfer(self);transfer.Status+=text=>UI(()=>status.Text=text);
 await self.Request<ServiceSnapshot>("attach"); }
 // Any failure drops the client so the next tick reconnects from scratch, and EndVisible stops
 // capture and input left over from the lost session.
-var visible=await client.Request<ServiceSnapshot>("heartbeat",Desktop.InteractiveDesktopAvailable());ShowState(visible); } catch(Exception exception){status.Text="Agente indisponível: "+exception.Message;if(client!=null){var failed=client;client=null;await failed.DisposeAsync();}EndVisible();} finally{busy=false;} }
+var visible=await client.Request<ServiceSnapshot>("heartbeat",Desktop.InteractiveDesktopAvailable());ShowState(visible); } catch(Exception exception){status.Text="Agente indisponível: "+exception.Message;if(client!=null){var failed=client;client=null;transfer?.Dispose();transfer=null;await failed.DisposeAsync();}EndVisible();} finally{busy=false;} }
 private void ShowState(ServiceSnapshot state){id.Text=state.DeviceId;temporary.Password=state.TemporaryPassword;var connection=state.Connection=="connected"?"Conectado":state.Connection=="reconnecting"?"Reconectando":"Indisponível";status.Text=$"Servidor: {state.Server}\nConexão: {connection} · Permanente: {(state.PermanentEnabled?"ativado":"desativado")} · Transporte: {state.Transport}";status.Foreground=state.Connection=="connected"?System.Windows.Media.Brushes.ForestGreen:state.Connection=="reconnecting"?System.Windows.Media.Brushes.DarkGoldenrod:System.Windows.Media.Brushes.Firebrick;}
 /// <summary>
 /// EndVisible runs first so a repeated start never leaves a second banner or capture running.

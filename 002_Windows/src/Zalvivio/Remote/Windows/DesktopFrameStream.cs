@@ -33,7 +33,7 @@ internal static class DesktopFrameStream {
 			if (captured.Region is { } r && regionBase is { } baseInfo) {
 				data = new Zalvivio.Remote.Core.SessionData("frame-region", FormattableString.Invariant($"{baseInfo.Sequence}:{captured.Image}"), r.X, r.Y, sequence, false, monitor);
 			} else {
-				data = new Zalvivio.Remote.Core.SessionData("frame", captured.Image, 1, sequence, monitor, false, -1);
+				data = new Zalvivio.Remote.Core.SessionData("frame", captured.Image, 0, 0, sequence, false, monitor);
 				lastFullFrame.Restart();
 			}
 			lastWasRegion = captured.Region is not null;

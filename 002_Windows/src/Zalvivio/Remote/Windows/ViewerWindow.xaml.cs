@@ -190,11 +190,11 @@ public partial class ViewerWindow : Window
             {
                 if (data.Kind == "frame")
                 {
-                    // A full frame carries its monitor in Code and its sequence in Y; regions
-                    // may build on it once it is acknowledged with its pixel size.
+                    // A full frame carries its sequence in Code and its monitor in Monitor, as a
+                    // region does; regions may build on it once it is acknowledged with its pixel size.
                     var image = DecodeFrame(data.Data);
-                    await Dispatcher.InvokeAsync(() => ApplyFrame(image, data.Code, data.Y), System.Windows.Threading.DispatcherPriority.Render, frameLifetime.Token);
-                    await SafeSend(new SessionData("frame-ack", "", image.PixelWidth, image.PixelHeight, data.Y, true, -1));
+                    await Dispatcher.InvokeAsync(() => ApplyFrame(image, data.Monitor, data.Code), System.Windows.Threading.DispatcherPriority.Render, frameLifetime.Token);
+                    await SafeSend(new SessionData("frame-ack", "", image.PixelWidth, image.PixelHeight, data.Code, true, -1));
                     continue;
                 }
                 if (data.Kind != "frame-region") continue;
@@ -204,7 +204,7 @@ public partial class ViewerWindow : Window
                                              exception is not AppDomainUnloadedException)
             {
                 // Any failure still acks with zero size so the sender is not left waiting.
-                await SafeSend(new SessionData("frame-ack", "", 0, 0, data.Kind == "frame" ? data.Y : data.Code, true, -1));
+                await SafeSend(new SessionData("frame-ack", "", 0, 0, data.Code, true, -1));
             }
         }
     }

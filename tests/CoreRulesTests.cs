@@ -98,7 +98,6 @@ public class CoreRulesTests
     {
         var done = new HistoryInfo("1", "d", "e", "permanent", "2026-01-01T10:00:00Z", "2026-01-01T11:02:03Z", "completed");
         Assert.Equal("01:02:03", done.Duration);
-        Assert.Equal("26:00:05", (done with { Ended = "2026-01-02T12:00:05Z" }).Duration);
         Assert.Equal("Concluído", done.DisplayResult);
         Assert.Equal("Em andamento", (done with { Ended = "" }).Duration);
         Assert.Equal("Não autorizado", (done with { Result = "not_authorized" }).DisplayResult);

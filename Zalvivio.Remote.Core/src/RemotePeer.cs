@@ -211,7 +211,7 @@ public sealed partial class RemotePeer : IAsyncDisposable, ISessionChannel
             // announcement is signed with the device identity instead.
             if (localConsent)
             {
-                password = "Zalvivio explicit local consent v1";
+                password = ConsentHandshake.Context;
                 announcement = ConsentHandshake.Sign(signingKey, announcement, "", Id, target);
             }
         }

@@ -25,7 +25,7 @@ public sealed class PipeWire : IAsyncDisposable
             var bytes = Protocol.Bytes(numbered);
             // 4 MiB is the same ceiling Read enforces, so an oversized packet fails on the sending
             // side.
-            if (bytes.Length > 4 * 1024 * 1024) throw new InvalidDataException("IPC excedeu o limite.");
+            if (bytes.Length > Protocol.MaxMessage) throw new InvalidDataException("IPC excedeu o limite.");
             byte[] prefix = new byte[4];
             BinaryPrimitives.WriteInt32BigEndian(prefix, bytes.Length);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -44,7 +44,7 @@ public sealed class PipeWire : IAsyncDisposable
         await stream.ReadExactlyAsync(prefix, ct);
         var length = BinaryPrimitives.ReadInt32BigEndian(prefix);
         // Lengths under 2 or over 4 MiB, including negatives, are rejected before allocating.
-        if (length < 2 || length > 4 * 1024 * 1024) throw new InvalidDataException("Tamanho IPC inválido.");
+        if (length < 2 || length > Protocol.MaxMessage) throw new InvalidDataException("Tamanho IPC inválido.");
         var bytes = new byte[length];
         await stream.ReadExactlyAsync(bytes, ct);
         var packet = JsonSerializer.Deserialize<IpcPacket>(bytes, Protocol.Json) ?? throw new InvalidDataException();

@@ -37,7 +37,7 @@ public sealed class ServicePipeClient:ISessionChannel,IAsyncDisposable
     /// <summary>
     /// A pid of 0 means the service is not running, so no pipe is attempted.
     /// </summary>
-    public static Task<ServicePipeClient> Connect(CancellationToken ct=default){uint pid=ServiceIdentity.RunningPid();return pid!=0?ConnectVerified("Zalvivio.Remote.Service.v1",pid,ct):Task.FromException<ServicePipeClient>(new InvalidOperationException("Serviço não instalado ou não está em execução."));}
+    public static Task<ServicePipeClient> Connect(CancellationToken ct=default){uint pid=ServiceIdentity.RunningPid();return pid!=0?ConnectVerified(ServiceNames.Pipe,pid,ct):Task.FromException<ServicePipeClient>(new InvalidOperationException("Serviço não instalado ou não está em execução."));}
     /// <summary>
     /// The read loop starts before the status request because replies only arrive through it. Any
     /// failure here disposes the client before rethrowing.

@@ -10,7 +10,7 @@ public ServiceRuntime(string root,string pipeName,bool console){this.root=root;t
 /// seconds old; a heartbeat 16 seconds old makes this false.
 /// </summary>
 bool Ready{get{lock(gate)return agent!=null&&agentReady&&DateTime.UtcNow-heartbeat<TimeSpan.FromSeconds(15);}}
-ServiceSnapshot Snapshot(){var p=peer;return new(Protocol.DeviceId(state.Identity.ExportSubjectPublicKeyInfo()),config.Server,connection,Ready,state.Enabled,p?.Active??false,p?.SessionId??"",p?.Permissions??new PermissionSet(true,false),p?.TemporaryPassword??"",p?.RemoteUserEmail??"",p?.RemoteDeviceId??"",p?.Account?.Email??"",state.Authorized,"Relay WSS",false);}
+ServiceSnapshot Snapshot(){var current=peer;return new(Protocol.DeviceId(state.Identity.ExportSubjectPublicKeyInfo()),config.Server,connection,Ready,state.Enabled,current?.Active??false,current?.SessionId??"",current?.Permissions??new PermissionSet(true,false),current?.TemporaryPassword??"",current?.RemoteUserEmail??"",current?.RemoteDeviceId??"",current?.Account?.Email??"",state.Authorized,"Relay WSS",false);}
 void Audit(string name){lock(auditGate)File.AppendAllText(Path.Combine(root,"service-audit.jsonl"),JsonSerializer.Serialize(new{at=DateTimeOffset.UtcNow,action=name})+Environment.NewLine);}
 async Task PushState()=>await Notify("state",Snapshot());
 /// <summary>
@@ -38,12 +38,12 @@ async Task Pause(TimeSpan delay,CancellationToken ct){using var timeout=Cancella
 /// Every 2 seconds, an active remote session is ended when no agent is ready, so control never runs
 /// without an interactive desktop to show it.
 /// </summary>
-async Task Watchdog(CancellationToken ct){while(!ct.IsCancellationRequested){await Task.Delay(2000,ct);if(!Ready){var p=peer;if(p is{Active:true}){visible=false;await p.EndAsync("Sessão interativa Windows indisponível. Nenhum controle foi iniciado.");Audit("agent_unavailable_session_stopped");}}}}
+async Task Watchdog(CancellationToken ct){while(!ct.IsCancellationRequested){await Task.Delay(2000,ct);if(!Ready){var current=peer;if(current is{Active:true}){visible=false;await current.EndAsync("Sessão interativa Windows indisponível. Nenhum controle foi iniciado.");Audit("agent_unavailable_session_stopped");}}}}
 /// <summary>
 /// Protection is enabled with no inherited rules, so only the listed entries apply; the explicit
 /// deny for the network SID blocks remote callers even if they hold another allowed SID.
 /// </summary>
-PipeSecurity Security(){var s=new PipeSecurity();s.SetAccessRuleProtection(true,false);s.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.NetworkSid,null),PipeAccessRights.FullControl,AccessControlType.Deny));s.AddAccessRule(new(new SecurityIdentifier(config.OwnerSid),PipeAccessRights.ReadWrite,AccessControlType.Allow));s.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),PipeAccessRights.FullControl,AccessControlType.Allow));s.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),PipeAccessRights.FullControl,AccessControlType.Allow));var agentSid=console?WindowsIdentity.GetCurrent().User!:(SecurityIdentifier)new NTAccount(@"NT SERVICE","ZalvivioRemote").Translate(typeof(SecurityIdentifier));s.AddAccessRule(new(agentSid,PipeAccessRights.FullControl,AccessControlType.Allow));return s;}
+PipeSecurity Security(){var security=new PipeSecurity();security.SetAccessRuleProtection(true,false);security.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.NetworkSid,null),PipeAccessRights.FullControl,AccessControlType.Deny));security.AddAccessRule(new(new SecurityIdentifier(config.OwnerSid),PipeAccessRights.ReadWrite,AccessControlType.Allow));security.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),PipeAccessRights.FullControl,AccessControlType.Allow));security.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),PipeAccessRights.FullControl,AccessControlType.Allow));var agentSid=console?WindowsIdentity.GetCurrent().User!:(SecurityIdentifier)new NTAccount(@"NT SERVICE",ServiceNames.Name).Translate(typeof(SecurityIdentifier));security.AddAccessRule(new(agentSid,PipeAccessRights.FullControl,AccessControlType.Allow));return security;}
 /// <summary>
 /// Each accepted connection is handed off and the local set to null so the finally block disposes
 /// only a pipe that never reached a client; an IOException (e.g. all 8 instances busy) waits 500 ms

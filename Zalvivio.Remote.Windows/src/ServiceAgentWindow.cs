@@ -17,7 +17,7 @@ internal ServiceAgentWindow(Func<Task<ServicePipeClient>> connect) { this.connec
 /// Captures the new client as self so that late events from a replaced or disposed connection are
 /// ignored by the client==self checks below.
 /// </summary>
-private ServicePipeClient Need()=>client??throw new InvalidOperationException("Serviço indisponível."); private void UI(Action action){if(!closing)Dispatcher.BeginInvoke(action);} private async Task Tick() { if(busy||closing)return; busy=true; try { if(client==null) { var remote=await connect(); var self=remote; client=self; self.Changed+=snapshot=>UI(()=>{if(client==self)ShowState(snapshot);});
+private ServicePipeClient Need()=>client??throw new InvalidOperationException("Serviço indisponível."); private void UI(Action action){if(!closing)Dispatcher.BeginInvoke(action);} private async Task Tick() { if(busy||closing)return; busy=true; try { if(client==null) { var self=await connect(); client=self; self.Changed+=snapshot=>UI(()=>{if(client==self)ShowState(snapshot);});
 self.Consent+=text=>UI(()=>{request.Text="Solicitação de acesso: "+text;consent.Visibility=System.Windows.Visibility.Visible;Show();WindowState=WindowState.Normal;Activate();});
 self.Started+=()=>UI(async()=>await StartVisible(self));
 self.Ended+=()=>UI(EndVisible);
@@ -34,7 +34,7 @@ transfer=new FileTransfer(self);transfer.Status+=text=>UI(()=>status.Text=text);
 await self.Request<ServiceSnapshot>("attach"); }
 // Any failure drops the client so the next tick reconnects from scratch, and EndVisible stops
 // capture and input left over from the lost session.
-var visible=await client.Request<ServiceSnapshot>("heartbeat",Desktop.InteractiveDesktopAvailable());ShowState(visible); } catch(Exception exception){status.Text="Agente indisponível: "+exception.Message;if(client!=null){var failed=client;client=null;transfer?.Dispose();transfer=null;await failed.DisposeAsync();}EndVisible();} finally{busy=false;} }
+ShowState(await client.Request<ServiceSnapshot>("heartbeat",Desktop.InteractiveDesktopAvailable())); } catch(Exception exception){status.Text="Agente indisponível: "+exception.Message;if(client!=null){var failed=client;client=null;transfer?.Dispose();transfer=null;await failed.DisposeAsync();}EndVisible();} finally{busy=false;} }
 private void ShowState(ServiceSnapshot state){id.Text=state.DeviceId;temporary.Password=state.TemporaryPassword;var connection=state.Connection=="connected"?"Conectado":state.Connection=="reconnecting"?"Reconectando":"Indisponível";status.Text=$"Servidor: {state.Server}\nConexão: {connection} · Permanente: {(state.PermanentEnabled?"ativado":"desativado")} · Transporte: {state.Transport}";status.Foreground=state.Connection=="connected"?System.Windows.Media.Brushes.ForestGreen:state.Connection=="reconnecting"?System.Windows.Media.Brushes.DarkGoldenrod:System.Windows.Media.Brushes.Firebrick;}
 /// <summary>
 /// EndVisible runs first so a repeated start never leaves a second banner or capture running.

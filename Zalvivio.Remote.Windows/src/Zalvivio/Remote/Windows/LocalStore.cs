@@ -9,13 +9,13 @@ public sealed class LocalStore{[DllImport("crypt32.dll",SetLastError=true)]stati
  public string Server{get;set;}="wss://remote.example/remote";public string CertificatePin{get;set;}="";private readonly object vaultLock=new();public bool ServerConfigured{get;}
 sealed record ScopedSecret(string Server,string Device,string Email,string Password,bool Direct=false);
 public LocalStore():this(null){}
-internal LocalStore(string? selectedProfile){var a=Environment.GetCommandLineArgs();int q=Array.IndexOf(a,"--profile");
+internal LocalStore(string? selectedProfile){var args=Environment.GetCommandLineArgs();int index=Array.IndexOf(args,"--profile");
  // A profile name may have up to 40 ASCII letters, digits or hyphens, which keeps it to one folder
  // name under LocalApplicationData. ServerConfigured is true only when server.txt exists or the
  // profile is "default". A fresh key pair is made first and replaced by the stored one if
  // identity.dpapi exists; otherwise the new key is saved, so the device ID stays stable across
  // runs. A vault that deserializes to null becomes two empty lists.
- string profile=selectedProfile??(q>=0&&a.Length>q+1?a[q+1]:"default");if(profile.Length>40||profile.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c!='-'))throw new InvalidDataException("Perfil inválido.");Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Zalvivio","Remote",profile);Directory.CreateDirectory(Root);string serverPath=Path.Combine(Root,"server.txt");bool explicitServer=File.Exists(serverPath);ServerConfigured=explicitServer||profile=="default";if(explicitServer)Server=File.ReadAllText(serverPath).Trim();string pinPath=Path.Combine(Root,"tls-pin.txt");if(File.Exists(pinPath))CertificatePin=File.ReadAllText(pinPath).Trim();Identity=ECDsa.Create(ECCurve.NamedCurves.nistP256);string path=Path.Combine(Root,"identity.dpapi");if(File.Exists(path)){var decrypted=Protect(File.ReadAllBytes(path),false);try{Identity.ImportPkcs8PrivateKey(decrypted.AsSpan(),out _);}finally{CryptographicOperations.ZeroMemory(decrypted);}}else File.WriteAllBytes(path,Protect(Identity.ExportPkcs8PrivateKey(),true));deviceKey=Protocol.DeviceId(Identity.ExportSubjectPublicKeyInfo());string vaultPath=Path.Combine(Root,"permanent.dpapi");if(File.Exists(vaultPath)){var vaultJson=Protect(File.ReadAllBytes(vaultPath),false);try{var vault=JsonSerializer.Deserialize<Vault>(vaultJson,Protocol.Json)??new([],[]);incoming=vault.Incoming;outgoing=vault.Outgoing;}finally{CryptographicOperations.ZeroMemory(vaultJson);}}}
+ string profile=selectedProfile??(index>=0&&args.Length>index+1?args[index+1]:"default");if(profile.Length>40||profile.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c!='-'))throw new InvalidDataException("Perfil inválido.");Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Zalvivio","Remote",profile);Directory.CreateDirectory(Root);string serverPath=Path.Combine(Root,"server.txt");bool explicitServer=File.Exists(serverPath);ServerConfigured=explicitServer||profile=="default";if(explicitServer)Server=File.ReadAllText(serverPath).Trim();string pinPath=Path.Combine(Root,"tls-pin.txt");if(File.Exists(pinPath))CertificatePin=File.ReadAllText(pinPath).Trim();Identity=ECDsa.Create(ECCurve.NamedCurves.nistP256);string path=Path.Combine(Root,"identity.dpapi");if(File.Exists(path)){var decrypted=Protect(File.ReadAllBytes(path),false);try{Identity.ImportPkcs8PrivateKey(decrypted.AsSpan(),out _);}finally{CryptographicOperations.ZeroMemory(decrypted);}}else File.WriteAllBytes(path,Protect(Identity.ExportPkcs8PrivateKey(),true));deviceKey=Protocol.DeviceId(Identity.ExportSubjectPublicKeyInfo());string vaultPath=Path.Combine(Root,"permanent.dpapi");if(File.Exists(vaultPath)){var vaultJson=Protect(File.ReadAllBytes(vaultPath),false);try{var vault=JsonSerializer.Deserialize<Vault>(vaultJson,Protocol.Json)??new([],[]);incoming=vault.Incoming;outgoing=vault.Outgoing;}finally{CryptographicOperations.ZeroMemory(vaultJson);}}}
 /// <summary>
 /// Returns null for a secret saved under another server or device key, so credentials never carry
 /// over after either changes. Read, decrypt and parse errors also yield null and are treated as
@@ -27,10 +27,10 @@ ScopedSecret? ReadSecret(string name){try{string path=Path.Combine(Root,name);if
 /// secret intact.
 /// </summary>
 void WriteSecret(string name,ScopedSecret value){string path=Path.Combine(Root,name),temporary=path+".tmp";File.WriteAllBytes(temporary,Protect(JsonSerializer.SerializeToUtf8Bytes(value,Protocol.Json),true));File.Move(temporary,path,true);}
-public Credentials? SavedLogin(){lock(vaultLock){var s=ReadSecret("account.dpapi");return s==null?null:new Credentials(s.Email,s.Password,"","");}}
+public Credentials? SavedLogin(){lock(vaultLock){var secret=ReadSecret("account.dpapi");return secret==null?null:new Credentials(secret.Email,secret.Password,"","");}}
 public void SaveLogin(Credentials credentials){lock(vaultLock)WriteSecret("account.dpapi",new(Server,DeviceKey,credentials.Email,credentials.Password));}
 public void ForgetLogin(){lock(vaultLock)File.Delete(Path.Combine(Root,"account.dpapi"));}
-public Credentials? DeviceAccessCredentials(){lock(vaultLock){var s=ReadSecret("device-access.dpapi");return s==null?null:new Credentials(s.Email,s.Password,"Dispositivo "+DeviceKey,"");}}
+public Credentials? DeviceAccessCredentials(){lock(vaultLock){var secret=ReadSecret("device-access.dpapi");return secret==null?null:new Credentials(secret.Email,secret.Password,"Dispositivo "+DeviceKey,"");}}
 public void SaveDeviceAccessCredentials(Credentials credentials){lock(vaultLock)WriteSecret("device-access.dpapi",new(Server,DeviceKey,credentials.Email,credentials.Password));}
 public bool IsAutomaticDeviceAccount(AccountInfo? account)=>account!=null&&DeviceAccessCredentials()?.Email==account.Email;
 public void ForgetDeviceAccessCredentials(){lock(vaultLock)File.Delete(Path.Combine(Root,"device-access.dpapi"));}
@@ -42,7 +42,7 @@ public void ClearAccessPassword(){lock(vaultLock)File.Delete(Path.Combine(Root,"
 /// exactly 12 ASCII digits.
 /// </summary>
 string ClientPasswordFile(string id){if(id.Length!=12||!id.All(char.IsAsciiDigit))throw new InvalidDataException("ID inválido.");return"remote-password-"+Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Server+"|"+CertificatePin+"|"+id)))+".dpapi";}
-public string SavedClientPassword(string id){lock(vaultLock){var s=ReadSecret(ClientPasswordFile(id));return s?.Email==id?s.Password:"";}}
+public string SavedClientPassword(string id){lock(vaultLock){var secret=ReadSecret(ClientPasswordFile(id));return secret?.Email==id?secret.Password:"";}}
 public void SaveClientPassword(string id,string password){if(password.Length<12||password.Length>64||password.Any(char.IsWhiteSpace))throw new InvalidOperationException("Senha de acesso inválida.");lock(vaultLock)WriteSecret(ClientPasswordFile(id),new(Server,DeviceKey,id,password));}
 public void ForgetClientPassword(string id){lock(vaultLock)File.Delete(Path.Combine(Root,ClientPasswordFile(id)));}
 /// <summary>
@@ -53,7 +53,7 @@ public bool DirectPasswordAccess{get{lock(vaultLock)return ReadSecret("access-pa
 /// Disabling with no saved password does nothing. The stored password is validated again before the
 /// flag is rewritten.
 /// </summary>
-public void SetDirectPasswordAccess(bool enabled){lock(vaultLock){var s=ReadSecret("access-password.dpapi");if(s is null){if(enabled)throw new InvalidOperationException("Defina e salve uma senha de acesso primeiro.");return;}AccessPassword.Validate(s.Password);WriteSecret("access-password.dpapi",s with{Direct=enabled});}}
+public void SetDirectPasswordAccess(bool enabled){lock(vaultLock){var secret=ReadSecret("access-password.dpapi");if(secret is null){if(enabled)throw new InvalidOperationException("Defina e salve uma senha de acesso primeiro.");return;}AccessPassword.Validate(secret.Password);WriteSecret("access-password.dpapi",secret with{Direct=enabled});}}
 List<PermanentAccess> incoming=[],outgoing=[];sealed record Vault(List<PermanentAccess> Incoming,List<PermanentAccess> Outgoing);
 void SaveVault(){string path=Path.Combine(Root,"permanent.dpapi"),temporary=path+".tmp";File.WriteAllBytes(temporary,Protect(JsonSerializer.SerializeToUtf8Bytes(new Vault(incoming,outgoing),Protocol.Json),true));File.Move(temporary,path,true);}
 public PermanentAccess? Incoming(string user,string device,string server){lock(vaultLock)return incoming.SingleOrDefault(x=>x.UserId==user&&x.RequesterDevice==device&&x.Server.Equals(server,StringComparison.OrdinalIgnoreCase));}
@@ -82,13 +82,13 @@ public void Audit(string kind,string id="")=>File.AppendAllText(Path.Combine(Roo
 /// SHA-256.
 /// </summary>
 string RecentClientsPath=>Path.Combine(Root,"recent-clients-"+Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Server)))[..16]+".json");
-public List<RecentClient> RecentClients(){lock(vaultLock){try{string p=RecentClientsPath;var list=File.Exists(p)?JsonSerializer.Deserialize<List<RecentClient>>(File.ReadAllText(p),Protocol.Json)??[]:[];return list.Where(c=>c.Server==Server&&c.Id.Length==12&&c.Id.All(char.IsAsciiDigit)).OrderByDescending(c=>c.LastConnected).ToList();}catch(Exception x)when(x is IOException or JsonException){return[];}}}
+public List<RecentClient> RecentClients(){lock(vaultLock){try{string path=RecentClientsPath;var list=File.Exists(path)?JsonSerializer.Deserialize<List<RecentClient>>(File.ReadAllText(path),Protocol.Json)??[]:[];return list.Where(c=>c.Server==Server&&c.Id.Length==12&&c.Id.All(char.IsAsciiDigit)).OrderByDescending(c=>c.LastConnected).ToList();}catch(Exception x)when(x is IOException or JsonException){return[];}}}
 /// <summary>
 /// A blank name keeps the earlier name, or "Cliente " plus the ID. Other names are trimmed and cut
 /// to 100 characters. Only the 500 most recent entries are kept, and the file is replaced through a
 /// temporary file.
 /// </summary>
-public void RecordClient(string id,string name="",DateTimeOffset? lastConnected=null){if(id.Length!=12||!id.All(char.IsAsciiDigit))throw new InvalidDataException("ID inválido.");lock(vaultLock){var list=RecentClients();var old=list.FirstOrDefault(c=>c.Id==id);list.RemoveAll(c=>c.Id==id);list.Add(new(id,string.IsNullOrWhiteSpace(name)?old?.Name??"Cliente "+id:name.Trim()[..Math.Min(name.Trim().Length,100)],Server,lastConnected??DateTimeOffset.UtcNow));string p=RecentClientsPath,temporary=p+".tmp";File.WriteAllText(temporary,JsonSerializer.Serialize(list.OrderByDescending(c=>c.LastConnected).Take(500),Protocol.Json));File.Move(temporary,p,true);}}
+public void RecordClient(string id,string name="",DateTimeOffset? lastConnected=null){if(id.Length!=12||!id.All(char.IsAsciiDigit))throw new InvalidDataException("ID inválido.");lock(vaultLock){var list=RecentClients();var old=list.FirstOrDefault(c=>c.Id==id);list.RemoveAll(c=>c.Id==id);list.Add(new(id,string.IsNullOrWhiteSpace(name)?old?.Name??"Cliente "+id:name.Trim()[..Math.Min(name.Trim().Length,100)],Server,lastConnected??DateTimeOffset.UtcNow));string path=RecentClientsPath,temporary=path+".tmp";File.WriteAllText(temporary,JsonSerializer.Serialize(list.OrderByDescending(c=>c.LastConnected).Take(500),Protocol.Json));File.Move(temporary,path,true);}}
 /// <summary>
 /// Wraps DPAPI in the current Windows user's scope, so only the same user can decrypt these files.
 /// Flag 1 forbids any prompt. The input array is always zeroed afterwards, so callers must not

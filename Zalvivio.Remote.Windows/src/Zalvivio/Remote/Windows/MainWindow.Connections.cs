@@ -352,14 +352,14 @@ public partial class MainWindow
             if (peer is not { Active: true, IsHost: true, Account: not null }) throw new InvalidOperationException("O proprietário deve entrar na conta antes de iniciar a sessão assistida e vincular este computador.");
             var pairingPeer = peer; var pairingSession = peer.SessionId; var requesterId = peer.RemoteDeviceId;
             if (MessageBox.Show(this, $"Autorizar {peer.RemoteUserEmail}, no dispositivo {peer.RemoteDeviceId}, a acessar este computador sem pedir aceite a cada sessão?\n\nA sessão continuará visível e poderá ser encerrada e revogada localmente. As permissões serão as mesmas desta sessão.", "Ativar acesso permanente", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
-            var p = peer.Permissions;
-            var secret = await peer.CommandAsync<string>("grant", new GrantRequest(peer.Id, peer.RemoteUserEmail, peer.RemoteDeviceId, p.Control, p.Files, true));
+            var permissions = peer.Permissions;
+            var userId = await peer.CommandAsync<string>("grant", new GrantRequest(peer.Id, peer.RemoteUserEmail, peer.RemoteDeviceId, permissions.Control, permissions.Files, true));
             // The grant command awaits the server; the session may have ended or been replaced
             // meanwhile, and then the secret is not stored or sent.
             if (peer != pairingPeer || !peer.Active || peer.SessionId != pairingSession) throw new InvalidOperationException("A sessão foi encerrada antes de concluir o pareamento. Refaça a autorização em uma sessão assistida.");
             // The host side keeps its own record of the grant before sending it over the encrypted
             // session.
-            var grant = new PermanentAccess(peer.Id, secret, requesterId, Protocol.Password(), p.Control, p.Files, store.Server, "");
+            var grant = new PermanentAccess(peer.Id, userId, requesterId, Protocol.Password(), permissions.Control, permissions.Files, store.Server, "");
             store.SavePermanent(grant, true);
             await peer.SendDataAsync(new SessionData("permanent-grant", JsonSerializer.Serialize(grant, Protocol.Json)));
             store.Audit("permanent_enabled", peer.RemoteDeviceId);

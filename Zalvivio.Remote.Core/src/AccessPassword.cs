@@ -26,10 +26,10 @@ public static class AccessPassword
         while (true)
         {
             // GetInt32 picks uniformly over the 32 symbols, about 60 bits for 12 characters.
-            string v = new(Enumerable.Range(0, 12)
+            string password = new(Enumerable.Range(0, 12)
                 .Select(_ => Alphabet[RandomNumberGenerator.GetInt32(Alphabet.Length)])
                 .ToArray());
-            if (v.Any(char.IsLetter) && v.Any(char.IsDigit)) return v;
+            if (password.Any(char.IsLetter) && password.Any(char.IsDigit)) return password;
         }
     }
 }

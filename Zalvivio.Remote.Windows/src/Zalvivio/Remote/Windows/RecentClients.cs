@@ -21,7 +21,7 @@ internal static class ClientShortcuts
     internal static string Arguments(
         RecentClient client,
         string profile) =>
-        client.Id.Length == 12 && client.Id.All(char.IsAsciiDigit) ? profile.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not '-') ? throw new InvalidDataException("Perfil inválido.") : Uri.TryCreate(client.Server, UriKind.Absolute, out var u) && u.Scheme == "wss" && !client.Server.Contains('"') ? $"--connect {client.Id} --profile {profile} --endpoint \"{client.Server}\"" : throw new InvalidDataException("Servidor inválido.") : throw new InvalidDataException("ID inválido.");
+        client.Id.Length == 12 && client.Id.All(char.IsAsciiDigit) ? profile.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not '-') ? throw new InvalidDataException("Perfil inválido.") : Uri.TryCreate(client.Server, UriKind.Absolute, out var uri) && uri.Scheme == "wss" && !client.Server.Contains('"') ? $"--connect {client.Id} --profile {profile} --endpoint \"{client.Server}\"" : throw new InvalidDataException("Servidor inválido.") : throw new InvalidDataException("ID inválido.");
 
     internal static void Create(string path, RecentClient client, LocalStore store, string? executable = null)
     {
@@ -34,18 +34,18 @@ internal static class ClientShortcuts
         // The WScript.Shell COM object writes the .lnk file; without that ProgID registered no
         // shortcut can be made.
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Atalhos indisponíveis no Windows."));
-        dynamic s = shell.CreateShortcut(Path.GetFullPath(path));
+        dynamic shortcut = shell.CreateShortcut(Path.GetFullPath(path));
         try
         {
-            s.TargetPath = program;
+            shortcut.TargetPath = program;
             // The profile passed is the last folder name of the store root, which must pass the
             // same character check.
-            s.Arguments = Arguments(client, Path.GetFileName(store.Root));
-            s.WorkingDirectory = Path.GetDirectoryName(program);
-            s.Description = "Conectar a " + client.Name;
-            s.IconLocation = program + ",0";
-            s.Save();
+            shortcut.Arguments = Arguments(client, Path.GetFileName(store.Root));
+            shortcut.WorkingDirectory = Path.GetDirectoryName(program);
+            shortcut.Description = "Conectar a " + client.Name;
+            shortcut.IconLocation = program + ",0";
+            shortcut.Save();
         }
-        finally { Marshal.FinalReleaseComObject(s); Marshal.FinalReleaseComObject(shell); }
+        finally { Marshal.FinalReleaseComObject(shortcut); Marshal.FinalReleaseComObject(shell); }
     }
 }
